@@ -5,7 +5,7 @@ using ZalviRo.Data.BaseObject;
 namespace Example
 {
     /// <summary>
-    /// The library's example: each job once, against the database in App.config.
+    /// Each job of Execution once, against the database in App.config.
     /// </summary>
     public class Program
     {

@@ -121,10 +121,8 @@ class Handler(socketserver.StreamRequestHandler):
                 reply = LOGIN
             elif kind == 0x01:
                 reply = answer(data[struct.unpack_from('<I', data)[0]:].decode('utf-16-le'), {}, False)
-            elif kind == 0x03:
-                reply = answer(*call(data, struct.unpack_from('<I', data)[0]), True)
             else:
-                reply = done(0xfd, 0x20)
+                reply = answer(*call(data, struct.unpack_from('<I', data)[0]), True)
             data = b''
             for i in range(0, len(reply), 4088):
                 chunk = reply[i:i + 4088]
@@ -134,4 +132,4 @@ class Server(socketserver.ThreadingTCPServer):
     allow_reuse_address = daemon_threads = True
 
 if __name__ == '__main__':
-    Server(('127.0.0.1', int(sys.argv[1]) if len(sys.argv) > 1 else 1433), Handler).serve_forever()
+    Server(('127.0.0.1', int((sys.argv + [1433])[1])), Handler).serve_forever()

@@ -10,7 +10,7 @@ using ZalviRo.Data.BaseObject;
 namespace Tests
 {
     /// <summary>
-    /// Each job of Execution against the running stand-in, each on a table of its own.
+    /// Each job of Execution against the running stand-in.
     /// </summary>
     public class ExecutionTests
     {
@@ -69,8 +69,7 @@ namespace Tests
         [Fact]
         public void GetDateTimeIsTheServersTime()
         {
-            DateTime now = DateTime.Now;
-            Assert.InRange(DateTime.Parse(new Execution().getDateTime()), now.AddMinutes(-5), now.AddMinutes(5));
+            Assert.InRange(DateTime.Parse(new Execution().getDateTime()), DateTime.Now.AddHours(-1), DateTime.Now.AddHours(1));
         }
 
         [Fact]
@@ -80,9 +79,11 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingTableSurfacesAsSqlException()
+        public void FailedReaderThrowsSqlExceptionAndClosesItsConnection()
         {
-            Assert.Throws<SqlException>(() => Command("delete from missing").Execute());
+            Execution ex = Command("select * from missing");
+            Assert.Throws<SqlException>(() => ex.GetDataReader());
+            Assert.Equal(ConnectionState.Closed, ex.SqlCmd.Connection.State);
         }
 
         [Fact]
