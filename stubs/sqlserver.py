@@ -74,7 +74,7 @@ def answer(text, params, rpc):
                 tokens, count, cmd = run(sql, params)
             except sqlite3.Error as e:
                 msg = struct.pack('<iBBH', 50000, 1, 16, len(str(e))) + str(e).encode('utf-16-le') + bvar('stub') + bvar('')
-                out += token(0xaa, msg + b'\1\0\0\0') + done(end, 2 | more)
+                out += token(0xaa, msg + b'\1\0\0\0') + done(end, 2 | rpc)
                 break
             out += tokens + done(end, more | (0 if count is None else 0x10), count or 0, cmd)
     return out + done(0xfe, 0) if rpc else out or done(0xfd, 0)
