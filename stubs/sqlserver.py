@@ -33,8 +33,8 @@ def column(values):
         return b'\x26' + bytes([n]), lambda v: b'\0' if v is None else bytes([n]) + v.to_bytes(n, 'little', signed=True)
     if present and all(isinstance(v, (int, float)) for v in present):
         return b'\x6d\x08', lambda v: b'\0' if v is None else b'\x08' + struct.pack('<d', v)
-    text = lambda v: str(v).encode('utf-16-le')
-    return b'\xe7\x40\x1f' + COLLATION, lambda v: b'\xff\xff' if v is None else struct.pack('<H', len(text(v))) + text(v)
+    text = lambda b: struct.pack('<H', len(b)) + b
+    return b'\xe7\x40\x1f' + COLLATION, lambda v: b'\xff\xff' if v is None else text(str(v).encode('utf-16-le'))
 
 def run(sql, params):
     """One statement's tokens, row count (None: no count) and DONE curcmd."""
