@@ -155,8 +155,8 @@ namespace ZalviRo.Data.BaseObject
                     // this instance adds another select, so call this once per instance.
                     _sqlCmd.CommandText += "; select scope_identity() as [scope_identity]";
                     // The scalar is the last select's value; a null SCOPE_IDENTITY (no identity
-                    // row inserted) converts to 0.
-                    count = Convert.ToInt32(_sqlCmd.ExecuteScalar());
+                    // row inserted) is DBNull, not a ValueType, so it converts to 0.
+                    count = Convert.ToInt32(_sqlCmd.ExecuteScalar() as ValueType);
                 }
                 return count;
             }
@@ -228,6 +228,7 @@ namespace ZalviRo.Data.BaseObject
 
         private void closeConnection()
         {
+            _sqlCmd.Connection?.Close();
         }
 
         private void logSql()

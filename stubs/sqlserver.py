@@ -36,7 +36,7 @@ def column(values):
     text = lambda b: struct.pack('<H', len(b)) + b
     return b'\xe7\x40\x1f' + COLLATION, lambda v: b'\xff\xff' if v is None else text(str(v).encode('utf-16-le'))
 
-def run(sql, params):
+def run(sql, params, scope):
     """One statement's tokens, row count (None: no count) and DONE curcmd."""
     create = re.match(r'\s*create\s+sequence\s+([\w.\[\]]+)(?:\s+start\s+with\s+(-?\d+))?\s*;?\s*$', sql, re.I)
     if create:
@@ -44,9 +44,11 @@ def run(sql, params):
         return b'', None, 0
     sql = re.sub(r'(?i)next\s+value\s+for\s+([\w.\[\]]+)', next_value, sql)
     sql = re.sub(r'(?i)getdate\s*\(\s*\)', "datetime('now','localtime')", sql)
-    sql = re.sub(r'(?i)scope_identity\s*\(\s*\)', 'last_insert_rowid()', sql)
+    sql = re.sub(r'(?i)scope_identity\s*\(\s*\)', scope[0], sql)
     sql = re.sub(r'(?i)\bint\s+identity\s*\(\s*1\s*,\s*1\s*\)(\s+primary\s+key)?', 'integer primary key', sql)
     cur = db.execute(sql, params)
+    if re.match(r'\s*insert\b', sql, re.I):
+        scope[0] = str(cur.lastrowid)
     if cur.description is None:
         return b'', None if cur.rowcount < 0 else cur.rowcount, 0
     rows = cur.fetchall()
@@ -66,12 +68,12 @@ def answer(text, params, rpc):
         if sqlite3.complete_statement(part):
             statements, part = statements + [part], ''
     statements = [s for s in statements + [part] if s.strip(' \t\r\n;')]
-    end, out = (0xff if rpc else 0xfd), b''
+    end, out, scope = (0xff if rpc else 0xfd), b'', ['null']
     with lock:
         for i, sql in enumerate(statements):
             more = 1 if rpc or i < len(statements) - 1 else 0
             try:
-                tokens, count, cmd = run(sql, params)
+                tokens, count, cmd = run(sql, params, scope)
             except sqlite3.Error as e:
                 msg = struct.pack('<iBBH', 50000, 1, 16, len(str(e))) + str(e).encode('utf-16-le') + bvar('stub') + bvar('')
                 out += token(0xaa, msg + b'\1\0\0\0') + done(end, 2 | rpc)

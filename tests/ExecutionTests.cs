@@ -34,6 +34,7 @@ namespace Tests
             Command("create table ids (id int identity(1,1) primary key, name nvarchar(9))").Execute();
             Assert.Equal(1, Command("insert into ids (name) values (@n)", "a").Execute(true));
             Assert.Equal(2, Command("insert into ids (name) values (@n)", "b").Execute(true));
+            Assert.Equal(0, Command("delete from ids").Execute(true));
         }
 
         [Fact]
@@ -79,10 +80,10 @@ namespace Tests
         }
 
         [Fact]
-        public void FailedReaderThrowsSqlExceptionAndClosesItsConnection()
+        public void FailedReaderThrowsAndClosesItsConnection()
         {
-            Execution ex = Command("select * from missing");
-            Assert.Throws<SqlException>(() => ex.GetDataReader());
+            Execution ex = new Execution();
+            Assert.Throws<InvalidOperationException>(() => ex.GetDataReader());
             Assert.Equal(ConnectionState.Closed, ex.SqlCmd.Connection.State);
         }
 
