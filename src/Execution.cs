@@ -44,7 +44,7 @@ namespace ZalviRo.Data.BaseObject
         public Execution(String Sql)
         {
             _Sql = Sql;
-            _sqlCmd = new System.Data.SqlClient.SqlCommand(_Sql);
+            _sqlCmd = new SqlCommand(_Sql);
         }
         /// <summary>
         /// SqlCommand对象
