@@ -5,7 +5,7 @@ using ZalviRo.Data.BaseObject;
 namespace Example
 {
     /// <summary>
-    /// Each job of Execution once, against the database in App.config.
+    /// Runs each Execution method once against the database in App.config.
     /// </summary>
     public class Program
     {

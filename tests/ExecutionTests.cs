@@ -10,7 +10,7 @@ using ZalviRo.Data.BaseObject;
 namespace Tests
 {
     /// <summary>
-    /// Each job of Execution against the running stand-in.
+    /// Tests of Execution against the running stand-in.
     /// </summary>
     public class ExecutionTests
     {
