@@ -5,7 +5,7 @@ using ZalviRo.Data.BaseObject;
 namespace Example
 {
     /// <summary>
-    /// Runs each Execution method once against the database in App.config.
+    /// Uses Execution against the database in App.config.
     /// </summary>
     public class Program
     {
